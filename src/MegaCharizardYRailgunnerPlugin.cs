@@ -61,6 +61,12 @@ namespace MegaCharizardYRailgunner
             public GameObject inst_armature;
             public DynamicBone inst_dynamicBone;
             public List<DynamicBoneCollider> inst_DB_colliders = new List<DynamicBoneCollider>();
+
+            // Each model gets its own copy, so every model's live objects and bone range are kept apart.
+            public Modification Copy()
+            {
+                return (Modification)MemberwiseClone();
+            }
         }
 
         /// <summary>
@@ -159,9 +165,7 @@ namespace MegaCharizardYRailgunner
         private static Dictionary<GameObject, AppliedModifications> ModifiedObjects = new Dictionary<GameObject, AppliedModifications>();
 
         /// <summary>
-        /// The model that most recently received accessories. Clearing uses this object. Because
-        /// each Modification also holds only one live instance, the shared Modification objects
-        /// track a single model's accessories at a time.
+        /// The model that most recently received accessories.
         /// </summary>
         private static GameObject LastModelObject;
 
@@ -835,11 +839,9 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
                     if (appliedModifications != null)
                     {
                         // A stock or foreign skin was applied to a model that still carries this
-                        // mod's accessories, so they are torn down. The teardown uses
-                        // LastModelObject, the model most recently given accessories, rather than
-                        // the model being skinned now. Removal from ModifiedObjects is keyed by
-                        // that same object.
-                        ClearSkinModifications(LastModelObject, appliedModifications);
+                        // mod's accessories, so they are torn down. Removal from ModifiedObjects is
+                        // keyed by that same model.
+                        ClearSkinModifications(modelObject, appliedModifications);
                     }
                     return;
                 }
@@ -908,9 +910,9 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
             foreach (Modification modification in ModificationList)
             {
                 // Only accessories whose token matches the applied skin are attached, so each skin
-                // gets its own three.
+                // gets its own three, each a copy that holds this model's objects.
                 if (modification.parentSkinToken == skindef.nameToken)
-                    ApplyModification(modelObject, characterModel, modification, modifications);
+                    ApplyModification(modelObject, characterModel, modification.Copy(), modifications);
             }
         }
 

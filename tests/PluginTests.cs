@@ -122,6 +122,20 @@ namespace MegaCharizardYRailgunnerTests
             Assert.Empty(Host.ChildNames(Host.Find(model, "chest")));
             Assert.Equal(stockBones, BodyRenderer(model).bones);
 
+            // Two models wear the skin: a stock skin on the first leaves the second's accessories alone.
+            GameObject second = plugin.NewModel();
+            plugin.Skins[1].Apply(model);
+            plugin.Skins[1].Apply(second);
+            Transform[] secondBones = BodyRenderer(second).bones;
+            plugin.Skins[0].Apply(model);
+
+            Assert.Equal(new[] { "stomach" }, Host.ChildNames(Host.Find(model, "pelvis")));
+            Assert.Equal(stockBones, BodyRenderer(model).bones);
+            Assert.Equal(new[] { "stomach", "Tail1" }, Host.ChildNames(Host.Find(second, "pelvis")));
+            Assert.Equal(secondBones, BodyRenderer(second).bones);
+            Assert.DoesNotContain(model, ModifiedModels());
+            Assert.Contains(second, ModifiedModels());
+
             plugin.Skins[1].Apply(model);
             Assert.Contains(model, ModifiedModels());
             UnityEngine.Object.Destroy(model);
