@@ -1045,20 +1045,20 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
             Array.Resize(ref characterModel.baseRendererInfos, characterModel.baseRendererInfos.Length + skinnedMeshRenderers.Length);
             if (skinnedMeshRenderers.Length != 0)
             {
-                // This counts down from the number of new renderers, so Length - emaciation walks
-                // the new slots in order. With 2 renderers it gives offsets 0 and 1 into both the
+                // This counts down from the number of new renderers, so Length - remainingRenderers
+                // walks the new slots in order. With 2 renderers it gives offsets 0 and 1 into both the
                 // appended infos and skinnedMeshRenderers.
-                int emaciation = skinnedMeshRenderers.Length;
+                int remainingRenderers = skinnedMeshRenderers.Length;
                 foreach (SkinnedMeshRenderer smr in skinnedMeshRenderers)
                 {
-                    characterModel.baseRendererInfos[characterModel.baseRendererInfos.Length - emaciation] = new CharacterModel.RendererInfo
+                    characterModel.baseRendererInfos[characterModel.baseRendererInfos.Length - remainingRenderers] = new CharacterModel.RendererInfo
                     {
-                        renderer = skinnedMeshRenderers[skinnedMeshRenderers.Length - emaciation],
+                        renderer = skinnedMeshRenderers[skinnedMeshRenderers.Length - remainingRenderers],
                         ignoreOverlays = false,
                         defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On,
                         defaultMaterial = smr.sharedMaterial
                     };
-                    emaciation -= 1;
+                    remainingRenderers -= 1;
                 }
 
 
