@@ -134,14 +134,14 @@ namespace MegaCharizardYRailgunner
             public DynamicBoneCollider.Bound m_Bound;
             public float m_Radius;
             public float m_Height;
-            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float heaight)
+            public DynamicBoneColliderData(string parent_name, DynamicBoneCollider.Direction direction, Vector3 Center, DynamicBoneCollider.Bound bound, float radius, float height)
             {
                 m_parent_name = parent_name;
                 m_Direction = direction;
                 m_Center = Center;
                 m_Bound = bound;
                 m_Radius = radius;
-                m_Height = heaight;
+                m_Height = height;
 
             }
         }
