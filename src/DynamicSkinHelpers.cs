@@ -33,7 +33,7 @@ namespace DynamicSkinBuilder
         /// The bone's position in the list, where an accessory's bones are spliced in; -1 when the bone
         /// is not there.
         /// </summary>
-        public static int FindBoneIndex2(Transform bone, List<Transform> bones)
+        public static int FindBoneIndex(Transform bone, List<Transform> bones)
         {
             return bones.IndexOf(bone);
         }

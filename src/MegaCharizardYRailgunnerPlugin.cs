@@ -939,7 +939,7 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
                 SkinnedMeshRenderer[] baseSkinRenderers = DynamicSkinBuilder.DynamicSkinHelpers.GetBaseSkinRenderers(modelObject);
                 List<Transform> baseSkinRenderersBoneList = baseSkinRenderers[0].bones.ToList<Transform>();
 
-                int parentindex = DynamicSkinBuilder.DynamicSkinHelpers.FindBoneIndex2(parent_transform, baseSkinRenderersBoneList);
+                int parentindex = DynamicSkinBuilder.DynamicSkinHelpers.FindBoneIndex(parent_transform, baseSkinRenderersBoneList);
                 Transform[] instance_bones = DynamicSkinBuilder.DynamicSkinHelpers.BoneArrayBuilder(modification.instance.transform);
 
                 // The prefab's bones are spliced into the base renderers' shared bone array at the
