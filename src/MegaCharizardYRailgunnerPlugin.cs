@@ -918,11 +918,9 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
 
         private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
         {
-            string bodyname = modification.bodyname;
-            string parentname = modification.parentname;
             // The parent bone is found by name anywhere under the model. If no bone has that name,
             // the instantiation below gets a null parent.
-            Transform parent_transform = BriteFenMods.Utils.FindChildInTree(modelObject.transform, parentname);
+            Transform parent_transform = BriteFenMods.Utils.FindChildInTree(modelObject.transform, modification.parentname);
 
             GameObject model;
             SkinnedMeshRenderer[] skinnedMeshRenderers;
@@ -1071,8 +1069,6 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
 
         private static void clearModification(Modification modification, GameObject modelObject, AppliedModifications modifications)
         {
-            bool wasRemoved;
-
             // The instance's colliders are removed first, then the bone splice is undone, then the
             // objects are destroyed.
             if (modification.inst_DB_colliders != null)
@@ -1104,8 +1100,7 @@ $@"Assets/Resources/MegaZardYRailgunner/matZardYShiny.mat"
             Destroy(modification.instance); // instance and whatever model has is the same thing
             // A false result means the entry was never listed. The while loop in
             // ClearSkinModifications relies on this removal succeeding.
-            wasRemoved = modifications.OtherModifications.Remove(modification);
-            if (!wasRemoved) InstanceLogger.LogError("Skin Modification was not removed");
+            if (!modifications.OtherModifications.Remove(modification)) InstanceLogger.LogError("Skin Modification was not removed");
         }
     }
 }
