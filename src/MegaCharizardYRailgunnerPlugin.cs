@@ -4,7 +4,6 @@ using System.Linq;
 using BepInEx;
 using RoR2;
 using UnityEngine;
-using RoR2.Skills;
 using UnityEngine.AddressableAssets;
 using System.Reflection;
 using BepInEx.Logging;

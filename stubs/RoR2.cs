@@ -224,11 +224,3 @@ namespace RoR2
         }
     }
 }
-
-namespace RoR2.Skills
-{
-    // The plugin names this namespace in a using; the game keeps its skill definitions here.
-    public class SkillDef : ScriptableObject
-    {
-    }
-}
